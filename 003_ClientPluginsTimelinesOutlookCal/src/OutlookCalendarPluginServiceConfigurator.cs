@@ -1,0 +1,21 @@
+using ClientPlugins.Timelines.OutlookCalendar;
+using Finkit.ManicTime.Shared.Plugins;
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
+    {
+        /// <summary>
+        /// Both services are singletons, so one loader and one fetcher instance serve every
+        /// timeline of this type.
+        /// </summary>
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<OutlookCalendarDayViewLoader>();
+            services.AddSingleton<OutlookCalendarActivityFetcher>();
+        }
+    }
+
+}
