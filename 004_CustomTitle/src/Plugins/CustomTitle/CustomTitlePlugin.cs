@@ -13,6 +13,8 @@ namespace Plugins.CustomTitle;
 [Plugin]
 public class CustomTitlePlugin : IDisposable
 {
+    public const string RstudioAppId = "<rstudio-app-id>";
+    public const string RiderAppId = "<rider-app-id>";
     private readonly CustomTitleRetreiver _customTitleRetreiver;
     private readonly JumpListRecentFileRetriever _jumpListRecentFileRetriever;
     private readonly IDisposable _subscribe;
