@@ -28,7 +28,7 @@ namespace Example;
 /// </summary>
 public sealed class PluginHost : IDisposable
 {
-    public static readonly string[] PluginAssemblies = ["Plugins.CustomTitle"];
+    public static readonly string[] PluginAssemblies = ["Plugins.CustomTitle", "ClientPlugins.Timelines.ExchangeCalendar"];
 
     private readonly List<IContainer> _containers = new();
     private readonly string _dataDir;
@@ -70,7 +70,7 @@ public sealed class PluginHost : IDisposable
         services.AddSingleton<ITimelineFactory>(Registry);
         services.AddSingleton(new IPE());
         services.AddSingleton(MessageClient);
-        foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+        foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
         {
             var configurator = type.GetConstructor(Type.EmptyTypes) != null
                 ? Activator.CreateInstance(type)
@@ -80,7 +80,7 @@ public sealed class PluginHost : IDisposable
 
         var builder = new ContainerBuilder();
         builder.Populate(services);
-        var pluginTypes = assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null).ToArray();
+        var pluginTypes = LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null).ToArray();
         foreach (var type in pluginTypes)
             builder.RegisterType(type).SingleInstance();
         var container = builder.Build();
@@ -88,6 +88,21 @@ public sealed class PluginHost : IDisposable
         foreach (var type in pluginTypes)
             Plugins.Add(container.Resolve(type));
         DocumentRetreivers.AddRange(container.Resolve<IEnumerable<IDocumentRetreiver>>());
+    }
+
+    /// <summary>
+    /// The types that load here: the WPF views do not, as WPF does not run on this platform.
+    /// </summary>
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException e)
+        {
+            return e.Types.OfType<Type>();
+        }
     }
 
     /// <summary>
@@ -106,10 +121,9 @@ public sealed class PluginHost : IDisposable
     /// </summary>
     public Task LoadDay(Timeline timeline, DateTime day, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onReport)
     {
-        var shift = Settings.GetSnapshot().GetDayStartShift();
         var done = new TaskCompletionSource();
         Registry.DayViewLoaders[timeline.SourceTypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
-            day.ToDayNumber().AsStartDateTime(shift), (day.ToDayNumber() + 1).AsStartDateTime(shift),
+            DayStart(day), DayStart(day.AddDays(1)),
             (result, error) =>
             {
                 onReport(result, error);
@@ -117,6 +131,8 @@ public sealed class PluginHost : IDisposable
             });
         return done.Task;
     }
+
+    public DateTime DayStart(DateTime day) => day.ToDayNumber().AsStartDateTime(Settings.GetSnapshot().GetDayStartShift());
 
     public IEnumerable<Activity> Search(Timeline timeline, DateTime from, DateTime to) =>
         Registry.ActivityFetchers[timeline.SourceTypeName].Enumerate(timeline, from.ToDayNumber(), to.ToDayNumber(), null, false);

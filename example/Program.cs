@@ -51,15 +51,18 @@ switch (rest[0])
         return 0;
     case "dayview":
         var failed = false;
-        await host.LoadDay(host.LoadTimeline(File.ReadAllText(rest[1])), ParseDate(rest[2]), (result, error) =>
+        var day = ParseDate(rest[2]);
+        await host.LoadDay(host.LoadTimeline(File.ReadAllText(rest[1])), day, (result, error) =>
         {
             if (error != null)
             {
                 failed = true;
                 Console.WriteLine($"error: {error.GetBaseException().Message}");
             }
+            // As the day view shows them: what starts within the day.
             foreach (var activity in result?.Values.Where(r => r != null).SelectMany(r => r.Activities) ?? [])
-                Print(activity);
+                if (activity.StartTime < host.DayStart(day.AddDays(1)))
+                    Print(activity);
         });
         return failed ? 1 : 0;
     case "search":

@@ -1,14 +1,9 @@
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
-using Finkit.ManicTime.Common.ActivityGroupings;
-using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Annotations;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.OptionUi;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.UserInputRequests;
 using Finkit.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -17,7 +12,6 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Time;
 using Microsoft.Identity.Client;
-using Finkit.ManicTime.Client.Database;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;

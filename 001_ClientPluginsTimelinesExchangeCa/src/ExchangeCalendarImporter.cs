@@ -171,6 +171,13 @@ public static class ExchangeCalendarImporter
                 }
             }
 
+            // Timed items entirely outside the period are skipped, as in the Office 365 variant.
+            if (!calendarItem.IsAllDayEvent &&
+                (calendarItem.Start.ToLocalTime() > to || calendarItem.End.ToLocalTime() < from))
+            {
+                continue;
+            }
+
             var activity = getNewActivity();
             activity.SourceId = calendarItem.ItemId.Id;
             activity.DisplayName = calendarItem.Subject +
@@ -183,9 +190,7 @@ public static class ExchangeCalendarImporter
             activity.AdditionalData = calendarItem.Subject;
             activity.Group = group;
 
-            // Unlike the Office 365 variant, timed items are not filtered against the period
-            // first, so an item outside it gets clipped to an inverted span where start is after
-            // end.
+            // Timed items are clipped to the period, as in the Office 365 variant.
             if (!calendarItem.IsAllDayEvent)
             {
                 activity.StartTime = from > calendarItem.Start.ToLocalTime() ? from : calendarItem.Start.ToLocalTime();

@@ -31,6 +31,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			_timelinesMessageClient = timelinesMessageClient;
 		}
 
+		public static string GraphBaseUrl =>
+			Environment.GetEnvironmentVariable("GRAPH_BASE_URL") ?? "https://graph.microsoft.com/v1.0/";
+
 		public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
 		{
 			await EnsureValidCredentialsAsync(timeline).ConfigureAwait(false);
@@ -44,7 +47,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			webRequest.DefaultRequestHeaders.Authorization = authenticationHeader;
 
 			// Both bounds are formatted with a literal Z, so callers should pass UTC times.
-			var response = await webRequest.GetAsync($"https://graph.microsoft.com/v1.0/me/calendarview?startDateTime={from:yyyy-MM-ddTHH:mm:ssZ}&endDateTime={to:yyyy-MM-ddTHH:mm:ssZ}").ConfigureAwait(false);
+			var response = await webRequest.GetAsync($"{GraphBaseUrl}me/calendarview?startDateTime={from:yyyy-MM-ddTHH:mm:ssZ}&endDateTime={to:yyyy-MM-ddTHH:mm:ssZ}").ConfigureAwait(false);
 			var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 			if (!response.IsSuccessStatusCode)
 			{
@@ -57,7 +60,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private async Task EnsureValidCredentialsAsync(ExchangeCalendarTimeline timeline)
 		{
 			// One minute of margin so the token cannot expire between this check and the request.
-			if (_credentials.ValidUntil < DateTime.UtcNow.Add(TimeSpan.FromMinutes(1)))
+			if (_credentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(1)))
 			{
 				// With no token cache there is nothing to renew silently, so a full interactive
 				// sign-in is needed.
@@ -80,17 +83,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		private void SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
 		{
-			timeline.AccessToken = _credentials.AccessToken;
-			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntil);
-			// Each cache byte is widened to an int, so the stored array holds the same count of
-			// values.
-			timeline.SerializedTokenCache = _credentials.SerializedTokenCache.Select(x => (int)x).ToArray();
-			timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
+			SetCredentialsOnTimeline(timeline);
 
 			// Blocks until the save completes; the returned timestamp is copied back onto the
 			// timeline.
 			var result = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
 			timeline.Timestamp = result.Timestamp;
+		}
+
+		internal void SetCredentialsOnTimeline(ExchangeCalendarTimeline timeline)
+		{
+			timeline.AccessToken = _credentials.AccessToken;
+			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntilUtc);
+			// Each cache byte is widened to an int, so the stored array holds the same count of
+			// values.
+			timeline.SerializedTokenCache = _credentials.SerializedTokenCache.Select(x => (int)x).ToArray();
+			timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
 		}
 	}
 }
