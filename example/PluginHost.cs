@@ -28,7 +28,8 @@ namespace Example;
 /// </summary>
 public sealed class PluginHost : IDisposable
 {
-    public static readonly string[] PluginAssemblies = ["Plugins.CustomTitle", "ClientPlugins.Timelines.ExchangeCalendar"];
+    public static readonly string[] PluginAssemblies = ["Plugins.CustomTitle", "ClientPlugins.Timelines.ExchangeCalendar",
+        "ClientPlugins.Timelines.GoogleCalendar"];
 
     private readonly List<IContainer> _containers = new();
     private readonly string _dataDir;

@@ -1,6 +1,10 @@
-using Finkit.ManicTime.Plugins.Activities;
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -15,5 +19,29 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
         private const string DescriptionResource = "ManicTime.Plugin.GoogleCalendar.Name";
 
+        public GoogleCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            GoogleCalendarDayViewLoader loader,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+            GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName,
+                    () => translator.GetTranslation(DescriptionResource))
+                .WithAllowMultipleInstances();
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+            timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(TimelineTypeName,
+                () => new GoogleCalendarTimeline(timelineType, SourceTypeName, TimelineTypeName,
+                    timeline => timeline.TimelineType.GetDefaultDisplayName()));
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName,
+                    () => translator.GetTranslation("Timelines.Source.GoogleCalendar"), 49)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
+                .WithGetDescription(() => translator.GetTranslation("Wizard.AddSource.Description.GoogleCalendar")));
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+        }
     }
 }

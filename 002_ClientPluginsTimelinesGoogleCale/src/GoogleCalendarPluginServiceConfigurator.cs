@@ -1,6 +1,7 @@
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -23,6 +24,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // timeline.
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarImporter>();
+            // Transient so each run of the add-timeline wizard starts with a fresh view model.
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

@@ -1,6 +1,5 @@
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
-using Finkit.ManicTime.Shared.Dates;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {

@@ -12,7 +12,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
     using System.ComponentModel;
     using System.Threading;
     using Finkit.ManicTime.Common.Core;
-    using Finkit.ManicTime.Common.Logging;
     using Finkit.ManicTime.Common.Localization;
     using Finkit.ManicTime.Plugins.Timelines;
 
@@ -143,11 +142,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             var timeline = this.State.EditedTimeline != null
                 ? ((GoogleCalendarTimeline) this.State.EditedTimeline)
-                : (GoogleCalendarTimeline) this.timelineFactory.Create("Google Calendar", "");
+                : (GoogleCalendarTimeline) this.timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "");
 
             if (this.State.EditedTimeline == null)
             {
-                timeline.SourceTypeName = "Google Calendar";
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.SourceAddress = "";
                 timeline.TimelineKey = this.instanceGuid;
             }
