@@ -29,7 +29,7 @@ namespace Example;
 public sealed class PluginHost : IDisposable
 {
     public static readonly string[] PluginAssemblies = ["Plugins.CustomTitle", "ClientPlugins.Timelines.ExchangeCalendar",
-        "ClientPlugins.Timelines.GoogleCalendar"];
+        "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar"];
 
     private readonly List<IContainer> _containers = new();
     private readonly string _dataDir;

@@ -25,6 +25,8 @@ if (rest.Count == 0)
     return 2;
 }
 
+// The host's log goes to standard error.
+System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener(true));
 using var host = new PluginHost(dataDir, settings);
 switch (rest[0])
 {

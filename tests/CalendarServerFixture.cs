@@ -38,6 +38,18 @@ public sealed class CalendarServerFixture : IDisposable
         return reports;
     }
 
+    /// <summary>
+    /// The timeline type, source type, day view loader, activity fetcher and wizard factory of a plugin.
+    /// </summary>
+    public static void AssertRegistered(PluginHost host, string type)
+    {
+        Assert.Contains(type, host.Registry.TimelineTypes.Keys);
+        Assert.Contains(type, host.Registry.SourceTypes.Keys);
+        Assert.Contains(type, host.Registry.DayViewLoaders.Keys);
+        Assert.Contains(type, host.Registry.ActivityFetchers.Keys);
+        Assert.Contains(type, host.Registry.WizardFactories.Keys);
+    }
+
     public void Dispose()
     {
         _server.Dispose();

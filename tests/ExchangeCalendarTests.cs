@@ -24,11 +24,7 @@ public class ExchangeCalendarTests(CalendarServerFixture server) : IDisposable
     [Fact]
     public void PluginRegistersItsTypes()
     {
-        Assert.Contains(Type, _host.Registry.TimelineTypes.Keys);
-        Assert.Contains(Type, _host.Registry.SourceTypes.Keys);
-        Assert.Contains(Type, _host.Registry.DayViewLoaders.Keys);
-        Assert.Contains(Type, _host.Registry.ActivityFetchers.Keys);
-        Assert.Contains(Type, _host.Registry.WizardFactories.Keys);
+        AssertRegistered(_host, Type);
     }
 
     private static void AssertDayOf16th(List<(Dictionary<Timeline, Finkit.ManicTime.Client.Views.DayView.DayViewLoadResult> Result, Exception Error)> reports)

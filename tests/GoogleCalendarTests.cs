@@ -33,11 +33,7 @@ public class GoogleCalendarTests : IDisposable
     [Fact]
     public void PluginRegistersItsTypes()
     {
-        Assert.Contains(Type, _host.Registry.TimelineTypes.Keys);
-        Assert.Contains(Type, _host.Registry.SourceTypes.Keys);
-        Assert.Contains(Type, _host.Registry.DayViewLoaders.Keys);
-        Assert.Contains(Type, _host.Registry.ActivityFetchers.Keys);
-        Assert.Contains(Type, _host.Registry.WizardFactories.Keys);
+        AssertRegistered(_host, Type);
         Assert.Equal(Type, _host.Registry.Create(Type, "").SourceTypeName);
     }
 

@@ -1,4 +1,5 @@
 using ClientPlugins.Timelines.OutlookCalendar;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Shared.Plugins;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -9,12 +10,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     {
         /// <summary>
         /// Both services are singletons, so one loader and one fetcher instance serve every
-        /// timeline of this type.
+        /// timeline of this type; the wizard view model is transient, fresh for each run.
         /// </summary>
         public void ConfigureServices(IServiceCollection services)
         {
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.WPF;
-using Finkit.ManicTime.Common.Helpers;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 {
@@ -22,7 +20,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				return;
 			}
 			this._contentLoaded = true;
-			Application.LoadComponent(this, new Uri("/ClientPlugins/Timelines/OutlookCalendar;component/Wizard/AddOutlookCalendarSourceTimelineView.xaml", UriKind.Relative));
+			Application.LoadComponent(this, new Uri("/ClientPlugins.Timelines.OutlookCalendar;component/Wizard/AddOutlookCalendarSourceTimelineView.xaml", UriKind.Relative));
 		}
 
 		/// <summary>
