@@ -75,14 +75,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
     /// </summary>
     public class Timeline
     {
-        private readonly Func<Timeline, string> _getDefaultDisplayName;
-
         public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
         {
             TimelineType = timelineType;
             SourceTypeName = typeName;
             GenericTypeName = genericTypeName;
-            _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
@@ -94,8 +91,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public string SourceAddress { get; set; }
         public string DisplayName { get; set; }
         public TimeSpan UpdateInterval { get; set; }
-
-        public string GetDisplayName() => string.IsNullOrEmpty(DisplayName) ? _getDefaultDisplayName(this) : DisplayName;
 
         /// <summary>
         /// A stored value that is not of the asked type (as read from JSON) is converted to it.
@@ -274,18 +269,12 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
     }
 
     /// <summary>
-    /// Saves a timeline to the host's store; this stand-in keeps them in memory.
+    /// Saves a timeline to the host's store; this stand-in keeps none and answers the new timestamp.
     /// </summary>
     public class TimelinesMessageClient
     {
-        public Dictionary<Timeline, SaveTimelineResult> Saved { get; } = new();
-
-        public Task<SaveTimelineResult> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
-        {
-            var result = new SaveTimelineResult { Timestamp = DateTime.UtcNow.Ticks };
-            lock (Saved) Saved[timeline] = result;
-            return Task.FromResult(result);
-        }
+        public Task<SaveTimelineResult> SaveTimeline(Timeline timeline, CancellationToken cancellationToken) =>
+            Task.FromResult(new SaveTimelineResult { Timestamp = DateTime.UtcNow.Ticks });
     }
 }
 
