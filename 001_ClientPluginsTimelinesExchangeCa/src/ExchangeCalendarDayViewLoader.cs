@@ -50,6 +50,7 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
     {
         ThreadHelper.QueueUserWorkItem(delegate
         {
+            Dictionary<Timeline, DayViewLoadResult> result;
             try
             {
                 var activitiesPerTimeline = new Dictionary<Timeline, Activity[]>();
@@ -69,12 +70,10 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
 
                 // The result is built only after every timeline has loaded, so one failure yields
                 // no partial result.
-                var result = new Dictionary<Timeline, DayViewLoadResult>();
+                result = new Dictionary<Timeline, DayViewLoadResult>();
                 foreach (var timeline in timelines)
                     result[timeline] = new DayViewLoadResult(activitiesPerTimeline[timeline],
                         new Folder[0], null);
-
-                onLoadComplete(result, null);
             }
             catch (AggregateException aggregateException)
             {
@@ -84,11 +83,17 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
                 // Each inner error is logged first, then the flattened exception is passed on so
                 // the caller sees the same nested errors with no extra nesting.
                 onLoadComplete(null, aggregateException.Flatten());
+                return;
             }
             catch (Exception exception)
             {
                 onLoadComplete(null, exception);
+                return;
             }
+
+            // Called outside the try, so an exception thrown by the callback is not reported
+            // through it a second time.
+            onLoadComplete(result, null);
         });
     }
 }

@@ -61,6 +61,7 @@ public class Office365Authentication
         catch (Exception ex)
         {
             ApplicationLog.WriteError(ex);
+            throw;
         }
     }
 
