@@ -43,7 +43,7 @@ public class GoogleCalendarTests : IDisposable
         var (result, error) = Assert.Single(LoadDay(_host, Timeline()));
         Assert.Null(error);
         var activities = result.Values.Single().Activities;
-        Assert.Equal(["Dentist", "Offsite", "Sprint review (Room 5)"], activities.Select(a => a.DisplayName).Order());
+        Assert.Equal(["Dentist", "Late show", "Offsite", "Sprint review (Room 5)"], activities.Select(a => a.DisplayName).Order());
         var groups = activities.Select(a => a.Group).Distinct().ToArray();
         Assert.Equal([("Work", 0xac725e), ("Home", 0xd06b64)], groups.Select(g => (g.DisplayName, g.Color)));
         var offsite = activities.Single(a => a.DisplayName == "Offsite");
@@ -64,7 +64,7 @@ public class GoogleCalendarTests : IDisposable
     public void SearchOverThreeDaysNewestDayFirst()
     {
         var activities = _host.Search(Timeline(), Day, Day.AddDays(2)).Select(a => a.DisplayName);
-        Assert.Equal(["Market", "Retro", "Offsite", "Dentist", "Sprint review (Room 5)"], activities);
+        Assert.Equal(["Market", "Retro", "Late show", "Offsite", "Late show", "Dentist", "Sprint review (Room 5)"], activities);
     }
 
     [Fact]
@@ -80,11 +80,13 @@ public class GoogleCalendarTests : IDisposable
     }
 
     [Fact]
-    public void EventsCrossingTheDayBoundaryAreLeftOut()
+    public void EventsCrossingEitherEdgeOfTheDayAreClipped()
     {
         var importer = new GoogleCalendarImporter(new GoogleCalendarService(_contentDir), _host.Settings);
-        var activities = importer.GetEvents("demo-timeline", () => new Group(), () => new Activity(), ["home"], Day, Day.AddDays(1));
-        Assert.DoesNotContain(activities, a => a.DisplayName == "Late show");
+        Activity LateShow(DateTime day) => Assert.Single(importer.GetEvents("demo-timeline", () => new Group(), () => new Activity(),
+            ["home"], day, day.AddDays(1)), a => a.DisplayName == "Late show");
+        Assert.Equal((Day.AddHours(23.5), Day.AddDays(1)), (LateShow(Day).StartTime, LateShow(Day).EndTime));
+        Assert.Equal((Day.AddDays(1), Day.AddDays(1).AddHours(0.5)), (LateShow(Day.AddDays(1)).StartTime, LateShow(Day.AddDays(1)).EndTime));
     }
 
     [Fact]

@@ -44,13 +44,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 activityGroup.Color = x.Color;
                 activityGroup.SourceId = x.Id;
                 var shift = globalAppSettings.GetSnapshot().GetDayStartShift();
-                // All-day events skip the range check; timed events must start at or after the
-                // shifted start of from and end strictly before the shifted start of to.
+                // All-day events skip the range check; timed events must end after the shifted
+                // start of from and start before the shifted start of to, so those that cross
+                // either edge are kept and clipped.
                 return
                     from calendarEvent in x.CalendarEvents
                     where calendarEvent.IsAllDay || (
-                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) >= @from.AsStartDate(shift) &&
-                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) < to.AsStartDate(shift))
+                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) > @from.AsStartDate(shift) &&
+                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) < to.AsStartDate(shift))
                     select EventsToActivity(calendarEvent);
 
                 Activity EventsToActivity(CalendarEvent calendarEvent)

@@ -138,6 +138,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 eventsRequest.SingleEvents = true;
 
                 var events = await eventsRequest.ExecuteAsync();
+                // Later result pages are appended until the service gives no next page token.
+                while (events.NextPageToken != null)
+                {
+                    eventsRequest.PageToken = events.NextPageToken;
+                    var page = await eventsRequest.ExecuteAsync();
+                    events.Items = events.Items.Concat(page.Items).ToList();
+                    events.NextPageToken = page.NextPageToken;
+                }
                 return events;
             });
         }

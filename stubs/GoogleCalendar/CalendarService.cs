@@ -82,11 +82,14 @@ namespace Google.Apis.Calendar.v3
             [RequestParameter("singleEvents", RequestParameterType.Query)]
             public bool? SingleEvents { get; set; }
 
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public string PageToken { get; set; }
+
             protected override void InitParameters()
             {
                 base.InitParameters();
                 RequestParameters.Add("calendarId", new Parameter { Name = "calendarId", IsRequired = true, ParameterType = "path" });
-                foreach (var name in new[] { "timeMin", "timeMax", "singleEvents" })
+                foreach (var name in new[] { "timeMin", "timeMax", "singleEvents", "pageToken" })
                     RequestParameters.Add(name, new Parameter { Name = name, IsRequired = false, ParameterType = "query" });
             }
         }
@@ -142,5 +145,6 @@ namespace Google.Apis.Calendar.v3.Data
     public class Events
     {
         public IList<Event> Items { get; set; }
+        public string NextPageToken { get; set; }
     }
 }

@@ -60,7 +60,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     : Translation.Current[Translations.ADD_GOOGLE_CALENDAR_TIMELINE_WIZARD_RECOMMENDED_TITLE];
                 // An edited timeline loads its calendars at once, since no sign-in step will
                 // trigger the load.
-                await this.LoadCalendars();
+                try
+                {
+                    await this.LoadCalendars();
+                }
+                catch (Exception ex)
+                {
+                    this.Error = ex;
+                }
             }
 
             this.AuthorizeCommand.CanExecute = isEditable;
@@ -72,6 +79,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 this.IsRefreshing = true;
                 this.ShowCancelButton = true;
+                // An earlier failed attempt's error is cleared, so a sign-in that now succeeds
+                // shows as successful.
+                this.error = null;
 
                 // Kept in a field so OnCancel can stop a pending sign-in; it is cleared in
                 // finally, so OnCancel does nothing once the sign-in has ended.
@@ -100,9 +110,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // after AUTH is done, refresh calendar list
             try
             {
-                // Runs even after a failed or cancelled sign-in, so any error from listing
-                // calendars is reported too.
-                await this.LoadCalendars();
+                // Only with credentials: after a failed or cancelled sign-in the key has no stored
+                // token, and listing would start a new sign-in that cannot be cancelled.
+                if (this.creds != null)
+                    await this.LoadCalendars();
             }
             catch (Exception ex)
             {
@@ -159,7 +170,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
             // selection for saving is explicit
-            var selection = this.CalendarList.Where(x => x.IsChecked).ToArray();
+            var selection = (this.CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(x => x.IsChecked).ToArray();
 
             // Leaves the page open with an error instead of saving a timeline that would show
             // nothing; the timeline object is already half-filled but is not added or updated.
@@ -203,14 +214,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // existing config selection => preselect
                 if (timeline.CalendarsToShow != null)
                 {
-                    // Only adds ticks for ids already saved; items whose ids are not in
-                    // CalendarsToShow keep whatever IsChecked value they arrived with.
+                    // Ticks exactly the saved ids; the others, which arrive checked, are unticked.
                     this.CalendarList.Each(x =>
                     {
-                        if (timeline.CalendarsToShow.Contains(x.Id))
-                        {
-                            x.IsChecked = true;
-                        }
+                        x.IsChecked = timeline.CalendarsToShow.Contains(x.Id);
                     });
                 }
             }
