@@ -123,9 +123,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             bool allDay = (bool)item.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, item, null);
 
             // Timed items must overlap the range and have positive length; all-day items qualify
-            // only when their start is on or before the range's start day.
+            // only when their start is on or before the range's start day and their end after it.
             if (!allDay && start <= to && end >= from && start < end
-                || allDay && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift))
+                || allDay && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)
+                          && DateTimeHelper.FromUnshiftedDateTime(end) > from.AsStartDate(dayStartShift))
             {
               var subject = item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null).ToString();
               var activity = getNewActivity();
@@ -186,6 +187,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             item = restrictedItems.GetType().InvokeMember(ResourceStrings.GetString(22099), System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
           }
 
+          Marshal.ReleaseComObject(restrictedItems);
           Marshal.ReleaseComObject(items);
           Marshal.ReleaseComObject(folder);
         }
