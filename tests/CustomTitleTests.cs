@@ -135,10 +135,19 @@ public class CustomTitleTests : IDisposable
         using var host = CreateHost(_dataDir);
         Assert.Equal("notes.txt", Document(host, "notepad", "notes.txt - Notepad").DocumentName);
         WriteRules("notepad\t(.*) - Notepad\t(.*)\\.txt");
+        AssertNextDocument(host, "notes");
+        // Saved the way editors often do: a new file renamed onto the rules file.
+        File.WriteAllText(RulesPath + ".tmp", "notepad\t(.*) - Notepad\t(.*)\\.txt - Notepad\t[$1]");
+        File.Move(RulesPath + ".tmp", RulesPath, true);
+        AssertNextDocument(host, "[notes]");
+    }
+
+    private static void AssertNextDocument(PluginHost host, string expected)
+    {
         var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (Document(host, "notepad", "notes.txt - Notepad").DocumentName != "notes" && DateTime.UtcNow < deadline)
+        while (Document(host, "notepad", "notes.txt - Notepad").DocumentName != expected && DateTime.UtcNow < deadline)
             Thread.Sleep(100);
-        Assert.Equal("notes", Document(host, "notepad", "notes.txt - Notepad").DocumentName);
+        Assert.Equal(expected, Document(host, "notepad", "notes.txt - Notepad").DocumentName);
     }
 
     [Fact]

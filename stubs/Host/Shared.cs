@@ -37,7 +37,7 @@ namespace Finkit.ManicTime.Shared.Logging
         public static void WriteError(Exception exception) => Trace.TraceError(exception.ToString());
 
         public static void WriteInfo(string format, params object[] args) =>
-            Trace.TraceInformation(format + " " + string.Join(", ", args));
+            Trace.TraceInformation(format, args);
     }
 }
 

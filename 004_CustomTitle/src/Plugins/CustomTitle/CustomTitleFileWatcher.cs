@@ -136,8 +136,8 @@ namespace Plugins.CustomTitle
       else
       {
         // Fires when a folder is renamed to the watched folder's name and the file exists inside
-        // it, or when the watched file itself is renamed away.
-        if ((string.Compare(e.FullPath, this.mDirectory, StringComparison.InvariantCultureIgnoreCase) != 0 || !System.IO.File.Exists(Path.Combine(e.FullPath, this.mFilename))) && string.Compare(e.OldFullPath, this.mFilePath, StringComparison.InvariantCultureIgnoreCase) != 0)
+        // it, when the watched file itself is renamed away, or when another file is renamed onto it.
+        if ((string.Compare(e.FullPath, this.mDirectory, StringComparison.InvariantCultureIgnoreCase) != 0 || !System.IO.File.Exists(Path.Combine(e.FullPath, this.mFilename))) && string.Compare(e.OldFullPath, this.mFilePath, StringComparison.InvariantCultureIgnoreCase) != 0 && string.Compare(e.FullPath, this.mFilePath, StringComparison.InvariantCultureIgnoreCase) != 0)
           return;
         this.OnChanged();
       }

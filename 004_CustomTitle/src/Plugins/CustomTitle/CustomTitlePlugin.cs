@@ -89,7 +89,7 @@ public class CustomTitlePlugin : IDisposable
 
             CreateDirIfNotExist(path);
             File.WriteAllText(path, Resource.LocalizedText);
-            ApplicationLog.WriteInfo("{0} was migrated({1})", path);
+            ApplicationLog.WriteInfo("{0} was migrated", path);
         }
         catch (Exception e)
         {
