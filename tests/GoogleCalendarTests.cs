@@ -85,8 +85,9 @@ public class GoogleCalendarTests : IDisposable
         var importer = new GoogleCalendarImporter(new GoogleCalendarService(_contentDir), _host.Settings);
         Activity LateShow(DateTime day) => Assert.Single(importer.GetEvents("demo-timeline", () => new Group(), () => new Activity(),
             ["home"], day, day.AddDays(1)), a => a.DisplayName == "Late show");
-        Assert.Equal((Day.AddHours(23.5), Day.AddDays(1)), (LateShow(Day).StartTime, LateShow(Day).EndTime));
-        Assert.Equal((Day.AddDays(1), Day.AddDays(1).AddHours(0.5)), (LateShow(Day.AddDays(1)).StartTime, LateShow(Day.AddDays(1)).EndTime));
+        var (endsAfterTheDay, startsBeforeIt) = (LateShow(Day), LateShow(Day.AddDays(1)));
+        Assert.Equal((Day.AddHours(23.5), Day.AddDays(1)), (endsAfterTheDay.StartTime, endsAfterTheDay.EndTime));
+        Assert.Equal((Day.AddDays(1), Day.AddDays(1).AddHours(0.5)), (startsBeforeIt.StartTime, startsBeforeIt.EndTime));
     }
 
     [Fact]
