@@ -41,12 +41,12 @@ public partial class ExchangeCalendarActivityFetcher
 {
     private IEnumerable<Activity> CalendarActivities(Timeline timeline, int startDate, int endDate) =>
         ExchangeCalendarActivities.Get(timeline, startDate, endDate, _timelineEntityFactory, _credentials,
-            _office365CalenderService, _iIpe, _globalAppSettings);
+            _office365CalenderService, _ipe, _globalAppSettings);
 }
 
 public partial class ExchangeCalendarDayViewLoader
 {
     private IEnumerable<Activity> CalendarActivities(Timeline timeline, int startDate, int endDate) =>
         ExchangeCalendarActivities.Get(timeline, startDate, endDate, _timelineEntityFactory, _credentials,
-            _office365CalenderService, _iIpe, _globalAppSettings);
+            _office365CalenderService, _ipe, _globalAppSettings);
 }

@@ -42,7 +42,7 @@ public class ExchangeCalendarPlugin
             ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
             () => new ExchangeCalendarTimeline(timelineType,
                 ExchangeCalendarLoaderPluginConstants.SourceTypeName,
-                "ManicTime/ExchangeCalendar",
+                ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                 timeline => timeline.TimelineType.GetDefaultDisplayName()
             ));
         timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(

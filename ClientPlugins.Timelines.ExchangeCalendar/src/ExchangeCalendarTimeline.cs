@@ -13,25 +13,25 @@ public class ExchangeCalendarTimeline : Timeline
     public int Color
     {
         get => base.GetPropertyValueOrDefault<int>(nameof(Color));
-        set => this.Properties["Color"] = (object) value;
+        set => this.Properties["Color"] = value;
     }
 
     public string AccessToken
     {
         get => this.GetPropertyValueOrDefault<string>(nameof (AccessToken));
-        set => this.Properties["AccessToken"] = (object) value;
+        set => this.Properties["AccessToken"] = value;
     }
 
     public int[] SerializedTokenCache
     {
         get => this.GetPropertyValueOrDefault<int[]>(nameof (SerializedTokenCache));
-        set => this.Properties["SerializedTokenCache"] = (object) value;
+        set => this.Properties["SerializedTokenCache"] = value;
     }
 
     public string ValidUntilUtc
     {
         get => this.GetPropertyValueOrDefault<string>(nameof (ValidUntilUtc));
-        set => this.Properties["ValidUntilUtc"] = (object) value;
+        set => this.Properties["ValidUntilUtc"] = value;
     }
 
     public string SerializedTokenCacheFormat
@@ -39,14 +39,14 @@ public class ExchangeCalendarTimeline : Timeline
         // Stored under "TokenCacheJsonFormat", not the property name; keep the key as is for
         // stored data.
         get => this.GetPropertyValueOrDefault<string>("TokenCacheJsonFormat");
-        set => this.Properties["TokenCacheJsonFormat"] = (object) value;
+        set => this.Properties["TokenCacheJsonFormat"] = value;
     }
 
     public string ExchangeCalendarId
     {
         // Holds the encrypted password that the importer decrypts, despite the name.
         get => this.GetPropertyValueOrDefault<string>("ExchangeCalendarId");
-        set => this.Properties["ExchangeCalendarId"] = (object) value;
+        set => this.Properties["ExchangeCalendarId"] = value;
     }
 
     public ExchangeCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName,

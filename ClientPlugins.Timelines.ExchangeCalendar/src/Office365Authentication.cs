@@ -20,12 +20,11 @@ public class Office365Authentication
 
     public async Task AuthenticateAsync()
     {
-        AuthenticationResult result;
         IPublicClientApplication app = PublicClientApplicationBuilder.Create(ClientId).WithRedirectUri(RedirectUri).Build();
         app.UserTokenCache.SetAfterAccess(AfterAccessNotification);
         // Opens the sign-in window; the after-access hook above captures the updated cache into
         // serializedTokenCache before it is stored.
-        result = await app.AcquireTokenInteractive(new[] { Scope }).ExecuteAsync();
+        AuthenticationResult result = await app.AcquireTokenInteractive(new[] { Scope }).ExecuteAsync();
         credentials.SetGlobalCredentials(result, serializedTokenCache, TokenCacheFormat);
     }
 
@@ -47,10 +46,9 @@ public class Office365Authentication
                 app.UserTokenCache.SetBeforeAccess(BeforeAccessNotification);
                 IEnumerable<IAccount> accounts = await app.GetAccountsAsync().ConfigureAwait(false);
                 app.UserTokenCache.SetAfterAccess(AfterAccessNotification);
-                AuthenticationResult result;
                 // With no cached account FirstOrDefault gives null, which makes MSAL demand
                 // interactive sign-in.
-                result = await app.AcquireTokenSilent(new[] { Scope }, accounts.FirstOrDefault()).ExecuteAsync();
+                AuthenticationResult result = await app.AcquireTokenSilent(new[] { Scope }, accounts.FirstOrDefault()).ExecuteAsync();
                 credentials.SetGlobalCredentials(result, serializedTokenCache, TokenCacheFormat);
             }
         }
@@ -73,16 +71,16 @@ public class Office365Authentication
             {
                 a.TokenCache.DeserializeMsalV3(serializedTokenCache);
             }
-            catch (Exception i)
+            catch (Exception msalV3Error)
             {
-                ApplicationLog.WriteError(i);
+                ApplicationLog.WriteError(msalV3Error);
                 try
                 {
                     a.TokenCache.DeserializeAdalV3(serializedTokenCache);
                 }
-                catch (Exception j)
+                catch (Exception adalV3Error)
                 {
-                    ApplicationLog.WriteError(j);
+                    ApplicationLog.WriteError(adalV3Error);
                 }
             }
         }

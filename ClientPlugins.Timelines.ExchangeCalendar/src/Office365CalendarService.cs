@@ -40,14 +40,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 			var authenticationHeader = new AuthenticationHeaderValue("Bearer", _credentials.AccessToken);
 
-			using var webRequest = new System.Net.Http.HttpClient();
-			webRequest.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+			using var httpClient = new System.Net.Http.HttpClient();
+			httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 			// Asks for event times in UTC so they match the UTC range in the query.
-			webRequest.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\"");
-			webRequest.DefaultRequestHeaders.Authorization = authenticationHeader;
+			httpClient.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\"");
+			httpClient.DefaultRequestHeaders.Authorization = authenticationHeader;
 
 			// Both bounds are formatted with a literal Z, so callers should pass UTC times.
-			var response = await webRequest.GetAsync($"{GraphBaseUrl}me/calendarview?startDateTime={from:yyyy-MM-ddTHH:mm:ssZ}&endDateTime={to:yyyy-MM-ddTHH:mm:ssZ}").ConfigureAwait(false);
+			var response = await httpClient.GetAsync($"{GraphBaseUrl}me/calendarview?startDateTime={from:yyyy-MM-ddTHH:mm:ssZ}&endDateTime={to:yyyy-MM-ddTHH:mm:ssZ}").ConfigureAwait(false);
 			var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 			if (!response.IsSuccessStatusCode)
 			{
