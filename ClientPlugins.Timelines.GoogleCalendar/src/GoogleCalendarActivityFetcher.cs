@@ -32,35 +32,31 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
 
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string? query, bool matchAdditionalData)
     {
-        DayStartShift dayStartShift;
+        // The day-start shift is read once, so every day in the range uses the same
+        // boundaries.
+        var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+        var googleCalendarTimeline = (GoogleCalendarTimeline)timeline;
 
+        // Walking from endDate down to startDate gives newest-first order. Items are yielded
+        // lazily, so each day's events are fetched only when the caller reads that far. If
+        // startDate is after endDate, nothing is fetched.
+        for (var date = endDate; date >= startDate; date--)
         {
-            // The day-start shift is read once, so every day in the range uses the same
-            // boundaries.
-            dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
-            var googleCalendarTimeline = (GoogleCalendarTimeline)timeline;
+            // Each day runs from its own shifted start to the next day's shifted start. With a
+            // 4 AM shift, day D covers 04:00 on D up to 04:00 on D+1.
+            var events = googleCalendarImporter.GetEvents(
+                googleCalendarTimeline.TimelineKey,
+                () => timelineEntityFactory.Create<Group>(timeline),
+                () => timelineEntityFactory.Create<Activity>(timeline),
+                googleCalendarTimeline.CalendarsToShow,
+                date.AsStartDateTime(dayStartShift),
+                (date + 1).AsStartDateTime(dayStartShift));
 
-            // Walking from endDate down to startDate gives newest-first order. Items are yielded
-            // lazily, so each day's events are fetched only when the caller reads that far. If
-            // startDate is after endDate, nothing is fetched.
-            for (var date = endDate; date >= startDate; date--)
+            // Only events within a single day are sorted, latest end first. The outer loop
+            // keeps whole days in newest-first order.
+            foreach (var item in events.OrderByDescending(a => a.EndTime))
             {
-                // Each day runs from its own shifted start to the next day's shifted start. With a
-                // 4 AM shift, day D covers 04:00 on D up to 04:00 on D+1.
-                var events = googleCalendarImporter.GetEvents(
-                    googleCalendarTimeline.TimelineKey,
-                    () => timelineEntityFactory.Create<Group>(timeline),
-                    () => timelineEntityFactory.Create<Activity>(timeline),
-                    googleCalendarTimeline.CalendarsToShow,
-                    date.AsStartDateTime(dayStartShift),
-                    (date + 1).AsStartDateTime(dayStartShift));
-
-                // Only events within a single day are sorted, latest end first. The outer loop
-                // keeps whole days in newest-first order.
-                foreach (var item in events.OrderByDescending(a => a.EndTime))
-                {
-                    yield return item;
-                }
+                yield return item;
             }
         }
     }

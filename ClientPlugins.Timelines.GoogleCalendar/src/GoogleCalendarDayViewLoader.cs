@@ -35,8 +35,7 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
                     // and the loop goes on with the other timelines.
                     try
                     {
-                        var googleCalendarImporter = this.googleCalendarImporter;
-                        var googleCalendarTimeline = ((GoogleCalendarTimeline)timeline);
+                        var googleCalendarTimeline = (GoogleCalendarTimeline)timeline;
                         var activities = googleCalendarImporter.GetEvents(
                             googleCalendarTimeline.TimelineKey,
                             () => timelineEntityFactory.Create<Group>(timeline),

@@ -105,11 +105,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 var calendarGroups = new System.Collections.Generic.List<CalendarGroup>();
                 // A null id list selects every calendar in the user's list; an empty array selects
                 // none. Ids not in the user's list are ignored.
-                var calendarParams = (calendarIds != null)
+                var calendars = (calendarIds != null)
                     ? calendarList.Items.Where(c => calendarIds.Contains(c.Id))
                     : calendarList.Items;
                 // Calendars are fetched one at a time, so groups come out in calendar list order.
-                foreach (var calendar in calendarParams)
+                foreach (var calendar in calendars)
                 {
                     var result = await this.GetCalendarEvents(service, calendar.Id, from, to);
                     var calendarGroup = new CalendarGroup

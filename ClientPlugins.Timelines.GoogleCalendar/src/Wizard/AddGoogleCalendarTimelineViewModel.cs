@@ -135,8 +135,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         }
 
         /// <summary>
-        /// Pridá Google timeline do pluginu.
-        /// Verí, èi má timeline aktualizova, vytvori alebo zrušit kvôli chybe.
+        /// Adds the Google timeline to the plugin, or updates the edited one; returns false when it
+        /// cannot be saved yet or nothing was chosen.
         /// </summary>
         private bool UpdateTimeline()
         {
@@ -152,7 +152,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
 
             var timeline = this.State.EditedTimeline != null
-                ? ((GoogleCalendarTimeline) this.State.EditedTimeline)
+                ? (GoogleCalendarTimeline) this.State.EditedTimeline
                 : (GoogleCalendarTimeline) this.timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "");
 
             if (this.State.EditedTimeline == null)
@@ -230,8 +230,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // UpdateTimeline sets bound properties and shows error dialogs, so it is marshalled
             // onto the UI dispatcher; the wrapping task keeps this override awaitable without
             // blocking the caller.
-            var done = await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke<bool>(this.UpdateTimeline));
-            return done;
+            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke<bool>(this.UpdateTimeline));
         }
         
         public override WizardModel<TimelineEditorWizardState> GetNextPage()
