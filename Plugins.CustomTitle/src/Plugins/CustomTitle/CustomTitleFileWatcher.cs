@@ -30,7 +30,7 @@ namespace Plugins.CustomTitle
         do
         {
           comparand = eventHandler;
-          eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.mOnChanged, (EventHandler) Delegate.Combine((Delegate) comparand, (Delegate) value), comparand);
+          eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.mOnChanged, (EventHandler) Delegate.Combine(comparand, value), comparand);
         }
         while (eventHandler != comparand);
       }
@@ -41,7 +41,7 @@ namespace Plugins.CustomTitle
         do
         {
           comparand = eventHandler;
-          eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.mOnChanged, (EventHandler) Delegate.Remove((Delegate) comparand, (Delegate) value), comparand);
+          eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.mOnChanged, (EventHandler) Delegate.Remove(comparand, value), comparand);
         }
         while (eventHandler != comparand);
       }
@@ -101,14 +101,14 @@ namespace Plugins.CustomTitle
           this.mFileWatcher.Created -= new FileSystemEventHandler(this.OnChanged);
           this.mFileWatcher.Renamed -= new RenamedEventHandler(this.OnRenamed);
           this.mFileWatcher.Dispose();
-          this.mFileWatcher = (FileSystemWatcher) null;
+          this.mFileWatcher = null;
         }
         if (this.mCreatedFileWatcher != null)
         {
           this.mCreatedFileWatcher.EnableRaisingEvents = false;
           this.mCreatedFileWatcher.Renamed -= new RenamedEventHandler(this.OnRenamed);
           this.mCreatedFileWatcher.Dispose();
-          this.mCreatedFileWatcher = (FileSystemWatcher) null;
+          this.mCreatedFileWatcher = null;
         }
       }
     }
@@ -145,7 +145,7 @@ namespace Plugins.CustomTitle
 
     private void OnChanged()
     {
-      this.mOnChanged((object) this, EventArgs.Empty);
+      this.mOnChanged(this, EventArgs.Empty);
     }
   }
 }

@@ -130,9 +130,8 @@ public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
         var jumplistRecentFileRetriever = new JumpListRecentFileRetriever();
         // The retriever is built here rather than by the container so the same instance is
         // registered both as itself and as IDocumentRetreiver.
-        CustomTitleRetreiver customTitleRetreiver = null!;
         services.AddSingleton(jumplistRecentFileRetriever);
-        customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir,
+        var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir,
             jumplistRecentFileRetriever);
         services.AddSingleton(customTitleRetreiver);
 

@@ -288,10 +288,9 @@ namespace Plugins.CustomTitle
                     {
                         return false;
                     }
-                    string tabCheck = s;
                     // The tab must come after the first character, so a line that starts with a
                     // tab (no process name) is dropped.
-                    return tabCheck.IndexOfAny(new[] { '\t' }) > 0;
+                    return s.IndexOfAny(new[] { '\t' }) > 0;
                 }).Select(rule =>
                 {
                     // Columns are process, title pattern, document pattern, document replacement,
